@@ -1,0 +1,2 @@
+@echo off
+dotnet --list-runtimes > dotnet.txt
