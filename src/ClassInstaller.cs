@@ -432,6 +432,7 @@ namespace Miku_Installer
                         if (IniEntry["DL"] == "Manual" && phase == "MANUAL") { IniEntry["toDL"] = "True"; }
                         if (phase == "DEP") { IniEntry["toDL"] = "True"; }
                     }
+                    if (IniEntry["toDL"] == "True") { listJobs.Add(IniEntry); nb++; }
 
                 }
             }
