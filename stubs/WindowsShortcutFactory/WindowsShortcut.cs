@@ -18,7 +18,7 @@ namespace WindowsShortcutFactory
             bool hasIcon = !string.IsNullOrEmpty(IconLocation);
             // HasLinkInfo | IsUnicode, plus HasName and HasIconLocation
             uint flags = 0x02 | 0x80 | (hasName ? 0x04u : 0) | (hasIcon ? 0x40u : 0);
-            string target = Path ?? "";
+            string target = Path;
 
             using var w = new BinaryWriter(File.Create(path));
             // ShellLinkHeader

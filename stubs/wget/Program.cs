@@ -26,7 +26,7 @@ static class Program
             req.Timeout = req.ReadWriteTimeout = timeout * 1000;
             using (var resp = req.GetResponse())
             using (var src = resp.GetResponseStream())
-            using (var dst = File.Create(file ?? Path.GetFileName(new Uri(url).LocalPath)))
+            using (var dst = File.Create(file))
             {
                 src.CopyTo(dst);
                 line = url + " -> \"" + dst.Name + "\" " + dst.Length + " bytes";
