@@ -375,7 +375,7 @@ namespace Miku_Installer
                         if (!IniEntry.ContainsKey("RegKey"))
                         {
                             Trace.WriteLine("ERROR RegPath but no RegKey {0}", depName);
-                            break;
+                            continue;
                         }
                         string regV = null;
                         try
@@ -458,7 +458,8 @@ namespace Miku_Installer
                     isDownloadStart = tick;
                     return false;
                 }
-                int size = Convert.ToInt32(iniEntry["Size"]);
+                int size = 5000;
+                if (iniEntry.ContainsKey("Size")) size = Convert.ToInt32(iniEntry["Size"]);
                 if (size <= 0 || FI.Length < size)
                 {
                     File.Delete(DLPath);
@@ -788,7 +789,7 @@ namespace Miku_Installer
                 {
                     runspace.Open();
 
-                    var quickAccessService = PowerShell.Create()
+                    var quickAccessService = PowerShell.Create(runspace)
                         .AddCommand("New-Object")
                         .AddParameter("ComObject", "shell.application")
                         .Invoke()
@@ -903,7 +904,7 @@ namespace Miku_Installer
             {
                 execCmd(@"C:\Program Files\Bandizip\Bandizip.exe", "", false);
                 Thread.Sleep(2000);
-                if (myProcess != null) myProcess.Kill(false);
+                if (myProcess != null && !myProcessStartErr) myProcess.Kill(false);
                 myProcess = null;
                 Thread.Sleep(500);
             }
@@ -970,7 +971,7 @@ namespace Miku_Installer
                 string xNext = System.IO.Path.Combine(MMD_En_Path, @"UserFile\_project");
                 Directory.CreateDirectory(xNext);
                 xNext = System.IO.Path.Combine(MMD_En_Path, @"UserFile\Wave");
-                if (Directory.Exists(xNext)) Directory.Delete(xNext);
+                if (Directory.Exists(xNext)) Directory.Delete(xNext, true);
                 xNext = System.IO.Path.Combine(MMD_En_Path, @"UserFile\Effect");
                 Directory.CreateDirectory(xNext);
                 dir_MMD_En = xNext;

@@ -199,9 +199,15 @@ Size=100
             string home = Path.Combine(work, "home");
             Directory.CreateDirectory(Path.Combine(home, "Desktop"));
             Directory.CreateDirectory(Path.Combine(home, "Documents"));
-            Load(null);
+            Load(File.ReadAllText("Ressource/Dependency.ini").Replace("VCTest=", "NoVCTest="));
+            Jobs("DEP");
+            string wave = Path.Combine(@"C:\MMD", "MikuMikuDance_En", @"UserFile\Wave");
+            Directory.CreateDirectory(wave);
+            File.WriteAllText(Path.Combine(wave, "a.wav"), "");
 
             ClassInstaller.doFinal1();
+
+            Assert.False(Directory.Exists(wave));
 
             Assert.True(File.Exists(Path.Combine(home, "Desktop", "MikuDance.lnk")));
             Assert.True(File.Exists(Path.Combine(home, "Desktop", "Miku UserFile.lnk")));
