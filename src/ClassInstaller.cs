@@ -24,7 +24,7 @@ namespace Miku_Installer
         public static KeyDataCollection myIniEntry;
         public static string myTypeProcess;
         public static int isDownloadStart = 0;
-        public static long isDOwnloadSize = 0;
+        public static long isDownloadSize = 0;
         static bool modeTest = false;
         static bool modeDOS = false;
         static bool modeSHELL = true;
@@ -73,7 +73,7 @@ namespace Miku_Installer
 
 
             string dispVC;
-            chekcVC("2099", out dispVC);
+            checkVC("2099", out dispVC);
             Trace.WriteLine(dispVC);
 
             List<KeyDataCollection> listJobs = new List<KeyDataCollection>();
@@ -86,10 +86,10 @@ namespace Miku_Installer
                 doExec(iniEntry);
             }
 
-            List<KeyDataCollection> listJobs1 = new List<KeyDataCollection>();
+            List<KeyDataCollection> listManualJobs = new List<KeyDataCollection>();
             test = "MANUAL";
-            getListJob(listJobs1, test);
-            foreach (KeyDataCollection iniEntry in listJobs1)
+            getListJob(listManualJobs, test);
+            foreach (KeyDataCollection iniEntry in listManualJobs)
             {
                 Trace.WriteLine(iniEntry);
                 doExec(iniEntry);
@@ -113,11 +113,11 @@ namespace Miku_Installer
                 }
             }
             Trace.WriteLine("========================");
-            var X = ini["Dep_All"];
-            X["99"] = "En plus";
-            KeyDataCollection KD99 = X;
+            var depAll = ini["Dep_All"];
+            depAll["99"] = "En plus";
+            KeyDataCollection KD99 = depAll;
             KD99["98"] = "En  plus plus";
-            foreach (KeyData kd in X)
+            foreach (KeyData kd in depAll)
             {
                 int num;
                 if (Int32.TryParse(kd.KeyName, out num)) { Trace.WriteLine(kd.KeyName + " = " + kd.Value); }
@@ -128,12 +128,12 @@ namespace Miku_Installer
             {
                 Trace.WriteLine(kd.KeyName + " =>>> " + kd.Value); ;
             }
-            Trace.WriteLine(X["Version"]);
+            Trace.WriteLine(depAll["Version"]);
             Trace.WriteLine(ini["Dep_All"]["Version"]);
         }
 
         //-------------------------------------------------------------------
-        public static bool chekcVC(string year, out string dispVC)
+        public static bool checkVC(string year, out string dispVC)
         {
             string strTest = year;
             bool ret = false;
@@ -174,9 +174,9 @@ namespace Miku_Installer
 
 
             if (!File.Exists(filepathCheckDotNetTxt)) return false;
-            string[] lines2 = System.IO.File.ReadAllLines(filepathCheckDotNetTxt);
+            string[] lines = System.IO.File.ReadAllLines(filepathCheckDotNetTxt);
             string lc = "Microsoft.WindowsDesktop.App " + version;
-            foreach (string line in lines2)
+            foreach (string line in lines)
             {
                 if (line.StartsWith(lc))
                 {
@@ -194,20 +194,20 @@ namespace Miku_Installer
         public static bool checkUpdate()
         {
             bool ret = false;
-            string strFilePathCheckBat = Path.Combine(ini["RT"]["bin_Path"], "SearchUpdate.exe");
-            if (!File.Exists(strFilePathCheckBat)) return false;
+            string strFilePathSearchUpdate = Path.Combine(ini["RT"]["bin_Path"], "SearchUpdate.exe");
+            if (!File.Exists(strFilePathSearchUpdate)) return false;
 
             string WDir_Path = Path.Combine(ini["RT"]["tmp_Path"]);
             string filepathCheckTxt = Path.Combine(WDir_Path, "update.txt");
             string lcargsShell = ">update.txt";
-            doCmd(strFilePathCheckBat, lcargsShell, WDir_Path);
+            doCmd(strFilePathSearchUpdate, lcargsShell, WDir_Path);
 
 
 
             if (!File.Exists(filepathCheckTxt)) return false;
-            string[] lines2 = System.IO.File.ReadAllLines(filepathCheckTxt);
+            string[] lines = System.IO.File.ReadAllLines(filepathCheckTxt);
             string lc = "Count==";
-            foreach (string line in lines2)
+            foreach (string line in lines)
             {
                 if (line.StartsWith(lc))
                 {
@@ -347,7 +347,7 @@ namespace Miku_Installer
                     string dispVC;
                     if (!modeTest && IniEntry.ContainsKey("VCTest"))
                     {
-                        if (chekcVC(IniEntry["VCTest"], out dispVC))
+                        if (checkVC(IniEntry["VCTest"], out dispVC))
                         {
                             Trace.WriteLine("Check VCTest {0} True", IniEntry["VCTest"]);
                             continue;
@@ -446,15 +446,15 @@ namespace Miku_Installer
             if (File.Exists(DLPath))
             {
                 FileInfo FI = new FileInfo(DLPath);
-                if (isDOwnloadSize == 0)
+                if (isDownloadSize == 0)
                 {
-                    isDOwnloadSize = FI.Length;
+                    isDownloadSize = FI.Length;
                     isDownloadStart = tick;
                 }
                 if (tick < (isDownloadStart + 8)) return false;
-                if (FI.Length > isDOwnloadSize)
+                if (FI.Length > isDownloadSize)
                 {
-                    isDOwnloadSize = FI.Length;
+                    isDownloadSize = FI.Length;
                     isDownloadStart = tick;
                     return false;
                 }
@@ -466,7 +466,7 @@ namespace Miku_Installer
                     return false;
                 }
                 File.Copy(DLPath, ini["RT"]["SrcZip_Path"] + @"\" + iniEntry["FileName"]);
-                isDOwnloadSize = 0;
+                isDownloadSize = 0;
                 isDownloadStart = 0;
                 return true;
 
@@ -525,8 +525,8 @@ namespace Miku_Installer
             if ((Path.GetExtension(cmdPath).ToLower() == ".zip") || (Path.GetExtension(cmdPath).ToLower() == ".7z"))
             {
                 /* pour Unzip */
-                string NohDirExt = Path.GetFileNameWithoutExtension(iniEntry["FileName"]);
-                cmdPath = ini["RT"]["SrcZip_Path"] + @"\" + NohDirExt;
+                string zipDirName = Path.GetFileNameWithoutExtension(iniEntry["FileName"]);
+                cmdPath = ini["RT"]["SrcZip_Path"] + @"\" + zipDirName;
                 tmpPath = cmdPath;
                 doUnzip(iniEntry, cmdPath);
 
@@ -652,20 +652,20 @@ namespace Miku_Installer
 
         public static void execShortCmd(string cmd, string args, string wdir = "")
         {
-            Process ProcessShot = new();
+            Process ProcessShort = new();
             try
             {
                 Trace.WriteLine("execShortCmd cmd  :" + cmd);
                 Trace.WriteLine("execShortCmd args :" + args);
                 Trace.WriteLine("execShortCmd wdir :" + wdir);
-                ProcessShot.StartInfo.UseShellExecute = modeSHELL;
-                ProcessShot.StartInfo.FileName = cmd;
-                ProcessShot.StartInfo.Arguments = args;
-                ProcessShot.StartInfo.CreateNoWindow = modeDOS ? false : true;
-                ProcessShot.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                if (wdir != "") ProcessShot.StartInfo.WorkingDirectory = wdir;
-                ProcessShot.Start();
-                if (ProcessShot != null) ProcessShot.WaitForExit();
+                ProcessShort.StartInfo.UseShellExecute = modeSHELL;
+                ProcessShort.StartInfo.FileName = cmd;
+                ProcessShort.StartInfo.Arguments = args;
+                ProcessShort.StartInfo.CreateNoWindow = modeDOS ? false : true;
+                ProcessShort.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                if (wdir != "") ProcessShort.StartInfo.WorkingDirectory = wdir;
+                ProcessShort.Start();
+                if (ProcessShort != null) ProcessShort.WaitForExit();
             }
             catch (Exception err)
             {
@@ -673,7 +673,7 @@ namespace Miku_Installer
                 Trace.WriteLine("execShortCmd err = " + err.Message + " " + err.GetType().Name + " ErroCode =" + nativeErrorCode.ToString());
             }
 
-            if (ProcessShot != null) ProcessShot.Close();
+            if (ProcessShort != null) ProcessShort.Close();
         }
 
         public static void doLoad()
@@ -897,7 +897,7 @@ namespace Miku_Installer
             }
         }
         //--------------------------------------------------------------------
-        public static void doFinal1()
+        public static void doFinal()
         {
 
             if (ini["Dep_Bandizip"]["toINS"] == "True")
@@ -960,32 +960,32 @@ namespace Miku_Installer
                 string Extract_Path = System.IO.Path.Join(ini["RT"]["MMD_Path"]);
                 doUnzip(IniEntry, Extract_Path);
                 Directory.CreateDirectory(MMD_En_Path);
-                string xNohDirExt = Path.GetFileNameWithoutExtension(IniEntry["FileName"]);
-                string srcFxCopy = System.IO.Path.Combine(Extract_Path, xNohDirExt, "*.*");
+                string mmdZipDirName = Path.GetFileNameWithoutExtension(IniEntry["FileName"]);
+                string srcFxCopy = System.IO.Path.Combine(Extract_Path, mmdZipDirName, "*.*");
                 doCmd("xcopy", "/Y /E " + srcFxCopy + " " + MMD_En_Path, "");
-                doCmd("rmdir", "/S /Q " + Path.Combine(Extract_Path, xNohDirExt), "");
+                doCmd("rmdir", "/S /Q " + Path.Combine(Extract_Path, mmdZipDirName), "");
 
 
 
 
-                string xNext = System.IO.Path.Combine(MMD_En_Path, @"UserFile\_project");
-                Directory.CreateDirectory(xNext);
-                xNext = System.IO.Path.Combine(MMD_En_Path, @"UserFile\Wave");
-                if (Directory.Exists(xNext)) Directory.Delete(xNext, true);
-                xNext = System.IO.Path.Combine(MMD_En_Path, @"UserFile\Effect");
-                Directory.CreateDirectory(xNext);
-                dir_MMD_En = xNext;
-                xNext = System.IO.Path.Combine(MMD_En_Path, @"UserFile\VideoDL");
-                Directory.CreateDirectory(xNext);
+                string userFileDir = System.IO.Path.Combine(MMD_En_Path, @"UserFile\_project");
+                Directory.CreateDirectory(userFileDir);
+                userFileDir = System.IO.Path.Combine(MMD_En_Path, @"UserFile\Wave");
+                if (Directory.Exists(userFileDir)) Directory.Delete(userFileDir, true);
+                userFileDir = System.IO.Path.Combine(MMD_En_Path, @"UserFile\Effect");
+                Directory.CreateDirectory(userFileDir);
+                dir_MMD_En = userFileDir;
+                userFileDir = System.IO.Path.Combine(MMD_En_Path, @"UserFile\VideoDL");
+                Directory.CreateDirectory(userFileDir);
 
                 IniEntry = ini["Dep_MME"];
-                string NohDirExt = Path.GetFileNameWithoutExtension(IniEntry["FileName"]);
+                string zipDirName = Path.GetFileNameWithoutExtension(IniEntry["FileName"]);
                 doUnzip(IniEntry, Extract_Path);
                 MMD_En_Path = System.IO.Path.Combine(ini["RT"]["MMD_Path"], Mdir);
-                string srcFilesCopy = System.IO.Path.Combine(Extract_Path, NohDirExt, "*.dll");
+                string srcFilesCopy = System.IO.Path.Combine(Extract_Path, zipDirName, "*.dll");
 
                 doCmd("xcopy", "/Y /E " + srcFilesCopy + " " + MMD_En_Path, "");
-                doCmd("rmdir", "/S /Q " + Path.Combine(Extract_Path, NohDirExt), "");
+                doCmd("rmdir", "/S /Q " + Path.Combine(Extract_Path, zipDirName), "");
             }
 
             /*Add to Favorite !*/
@@ -1026,13 +1026,13 @@ namespace Miku_Installer
             {
                 string Extract_Path = System.IO.Path.Join(ini["RT"]["bin_Path"]);
                 doUnzip(IniEntry, Extract_Path);
-                string NohDirExt = Path.GetFileNameWithoutExtension(IniEntry["FileName"]);
-                string srcFilesCopy = System.IO.Path.Combine(Extract_Path, NohDirExt, "*.*");
-                if (PMX_Path != System.IO.Path.Combine(Extract_Path, NohDirExt))
+                string zipDirName = Path.GetFileNameWithoutExtension(IniEntry["FileName"]);
+                string srcFilesCopy = System.IO.Path.Combine(Extract_Path, zipDirName, "*.*");
+                if (PMX_Path != System.IO.Path.Combine(Extract_Path, zipDirName))
                 {
                     Directory.CreateDirectory(PMX_Path);
                     doCmd("xcopy", "/Y /E \"" + srcFilesCopy + "\" " + PMX_Path, "");
-                    doCmd("rmdir", "/S /Q \"" + Path.Combine(Extract_Path, NohDirExt) + "\"", "");
+                    doCmd("rmdir", "/S /Q \"" + Path.Combine(Extract_Path, zipDirName) + "\"", "");
 
                 }
 

@@ -9,7 +9,7 @@ namespace Miku_Installer
 {
     /// <summary>
     /// Interaction logic for MainWindow.xaml: each timer tick drives the next step of the install
-    /// (DL: wget downloads, MANUAL: browser downloads, EXEC: installers, FINAL: doFinal1).
+    /// (DL: wget downloads, MANUAL: browser downloads, EXEC: installers, FINAL: doFinal).
     /// </summary>
     public partial class MainWindow : Window
     {
@@ -114,7 +114,7 @@ namespace Miku_Installer
             else
             {
                 timer.Stop();
-                ClassInstaller.doFinal1();
+                ClassInstaller.doFinal();
                 ClassInstaller.myProcess = null;
                 setStatus("Finished: MikuMikuDance is installed.");
             }

@@ -205,7 +205,7 @@ Size=100
             Directory.CreateDirectory(wave);
             File.WriteAllText(Path.Combine(wave, "a.wav"), "");
 
-            ClassInstaller.doFinal1();
+            ClassInstaller.doFinal();
 
             Assert.False(Directory.Exists(wave));
 
