@@ -115,18 +115,17 @@ namespace Miku_Installer
             Trace.WriteLine("========================");
             var depAll = ini["Dep_All"];
             depAll["99"] = "En plus";
-            KeyDataCollection KD99 = depAll;
-            KD99["98"] = "En  plus plus";
+            depAll["98"] = "En  plus plus";
             foreach (KeyData kd in depAll)
             {
                 int num;
                 if (Int32.TryParse(kd.KeyName, out num)) { Trace.WriteLine(kd.KeyName + " = " + kd.Value); }
-                else { KD99.RemoveKey(kd.KeyName); }
+                else { depAll.RemoveKey(kd.KeyName); }
             }
             Trace.WriteLine("-------- End of scan --------");
-            foreach (var kd in KD99)
+            foreach (var kd in depAll)
             {
-                Trace.WriteLine(kd.KeyName + " =>>> " + kd.Value); ;
+                Trace.WriteLine(kd.KeyName + " =>>> " + kd.Value);
             }
             Trace.WriteLine(depAll["Version"]);
             Trace.WriteLine(ini["Dep_All"]["Version"]);
@@ -135,7 +134,6 @@ namespace Miku_Installer
         //-------------------------------------------------------------------
         public static bool checkVC(string year, out string dispVC)
         {
-            string strTest = year;
             bool ret = false;
             dispVC = "";
             string rkeyUninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
@@ -151,7 +149,7 @@ namespace Miku_Installer
                 RK.Close();
                 if (!lcDisplayName.Contains("visual c++") || lcDisplayName.Contains("debug")) continue;
                 dispVC += lcDisplayName + "\n";
-                if (lcDisplayName.Contains("x64") && lcDisplayName.Contains(strTest))
+                if (lcDisplayName.Contains("x64") && lcDisplayName.Contains(year))
                 {
                     ret = true;
                     Trace.WriteLine(lcDisplayName);
@@ -167,7 +165,7 @@ namespace Miku_Installer
             string strFilePathCheckDotNetBat = Path.Combine(ini["RT"]["bin_Path"], "CheckDotNet.bat");
             if (!File.Exists(strFilePathCheckDotNetBat)) return false;
 
-            string WDir_Path = Path.Combine(ini["RT"]["tmp_Path"]);
+            string WDir_Path = ini["RT"]["tmp_Path"];
             string filepathCheckDotNetTxt = Path.Combine(WDir_Path, "dotnet.txt");
             string lcargsShell = "";
             execShortCmd(strFilePathCheckDotNetBat, lcargsShell, WDir_Path);
@@ -197,7 +195,7 @@ namespace Miku_Installer
             string strFilePathSearchUpdate = Path.Combine(ini["RT"]["bin_Path"], "SearchUpdate.exe");
             if (!File.Exists(strFilePathSearchUpdate)) return false;
 
-            string WDir_Path = Path.Combine(ini["RT"]["tmp_Path"]);
+            string WDir_Path = ini["RT"]["tmp_Path"];
             string filepathCheckTxt = Path.Combine(WDir_Path, "update.txt");
             string lcargsShell = ">update.txt";
             doCmd(strFilePathSearchUpdate, lcargsShell, WDir_Path);
@@ -536,8 +534,7 @@ namespace Miku_Installer
                     ExecInZip = iniEntry["ExecInZip"];
                     if (ExecInZip.Substring(0, 1) == "*")
                     {
-                        string t = ExecInZip;
-                        ExecInZip = t.Substring(1, t.Length - 1);
+                        ExecInZip = ExecInZip.Substring(1);
                         cmdPath = ExecInZip;
                     }
                     else
@@ -626,7 +623,7 @@ namespace Miku_Installer
                 myProcess.StartInfo.UseShellExecute = modeSHELL;
                 myProcess.StartInfo.FileName = cmd;
                 myProcess.StartInfo.Arguments = args;
-                myProcess.StartInfo.CreateNoWindow = modeDOS ? false : true;
+                myProcess.StartInfo.CreateNoWindow = !modeDOS;
                 myProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 if (wdir != "") myProcess.StartInfo.WorkingDirectory = wdir;
 
@@ -643,7 +640,7 @@ namespace Miku_Installer
             }
             catch (Exception err)
             {
-                int nativeErrorCode = ((err is Win32Exception) ? (err as Win32Exception)!.NativeErrorCode : 0);
+                int nativeErrorCode = err is Win32Exception win32Err ? win32Err.NativeErrorCode : 0;
                 Trace.WriteLine("execCmd = " + err.Message + " " + err.GetType().Name + " ErroCode =" + nativeErrorCode.ToString());
                 myProcessStartErr = true;
                 return;
@@ -661,7 +658,7 @@ namespace Miku_Installer
                 ProcessShort.StartInfo.UseShellExecute = modeSHELL;
                 ProcessShort.StartInfo.FileName = cmd;
                 ProcessShort.StartInfo.Arguments = args;
-                ProcessShort.StartInfo.CreateNoWindow = modeDOS ? false : true;
+                ProcessShort.StartInfo.CreateNoWindow = !modeDOS;
                 ProcessShort.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 if (wdir != "") ProcessShort.StartInfo.WorkingDirectory = wdir;
                 ProcessShort.Start();
@@ -669,7 +666,7 @@ namespace Miku_Installer
             }
             catch (Exception err)
             {
-                int nativeErrorCode = ((err is Win32Exception) ? (err as Win32Exception)!.NativeErrorCode : 0);
+                int nativeErrorCode = err is Win32Exception win32Err ? win32Err.NativeErrorCode : 0;
                 Trace.WriteLine("execShortCmd err = " + err.Message + " " + err.GetType().Name + " ErroCode =" + nativeErrorCode.ToString());
             }
 
@@ -748,7 +745,7 @@ namespace Miku_Installer
 
             List<string> ordDep = getOrderedListOfDep();
             foreach (string s in ordDep)
-            { setUsed(s); };
+            { setUsed(s); }
 
             Trace.WriteLine("----------- doInitial ---------");
         }
@@ -757,11 +754,7 @@ namespace Miku_Installer
         //--------------------------------------------------------------------
         public static void createShortCut(string desc, string deskTopLink, string targetPath, string iconPath, char dst = 'D')
         {
-            WindowsShortcutFactory.WindowsShortcut WS = new();
-            WS.Path = targetPath;
-            WS.Description = desc;
-            WS.IconLocation = iconPath;
-            using (WindowsShortcutFactory.WindowsShortcut ws = WS)
+            using (WindowsShortcut ws = new() { Path = targetPath, Description = desc, IconLocation = iconPath })
             {
                 string pathLk;
                 if (dst == 'O') pathLk = System.IO.Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), deskTopLink);
@@ -819,7 +812,7 @@ namespace Miku_Installer
                 {
                     Move2BinSelect = IniEntry["Move2BinSelect"];
                 }
-                string WDir_Path = Path.Combine(ini["RT"]["bin_Path"]);
+                string WDir_Path = ini["RT"]["bin_Path"];
                 string dstPath = System.IO.Path.Join(WDir_Path, IniEntry["FileName"]);
                 string srcPath = System.IO.Path.Join(ini["RT"]["SrcZip_Path"], IniEntry["FileName"]);
                 if (Move2BinSelect == "" && File.Exists(srcPath))
@@ -838,7 +831,7 @@ namespace Miku_Installer
 
                         if (ListFolderDir.Count() == 1)
                         {
-                            srcPath = ListFolderDir.ElementAt<string>(0);
+                            srcPath = ListFolderDir.ElementAt(0);
                             srcPath = Path.Combine(srcPath, Move2BinSelect);
 
                             doCmd("copy", "/Y " + srcPath + " " + dstPath, "");
@@ -957,7 +950,7 @@ namespace Miku_Installer
 
             if (ini["Dep_MMD_En"]["toINS2"] == "True")
             {
-                string Extract_Path = System.IO.Path.Join(ini["RT"]["MMD_Path"]);
+                string Extract_Path = ini["RT"]["MMD_Path"];
                 doUnzip(IniEntry, Extract_Path);
                 Directory.CreateDirectory(MMD_En_Path);
                 string mmdZipDirName = Path.GetFileNameWithoutExtension(IniEntry["FileName"]);
@@ -1024,7 +1017,7 @@ namespace Miku_Installer
             string PMX_Path = System.IO.Path.Combine(ini["RT"]["bin_Path"], pdir);
             if (ini["Dep_PMX_En"]["toINS2"] == "True")
             {
-                string Extract_Path = System.IO.Path.Join(ini["RT"]["bin_Path"]);
+                string Extract_Path = ini["RT"]["bin_Path"];
                 doUnzip(IniEntry, Extract_Path);
                 string zipDirName = Path.GetFileNameWithoutExtension(IniEntry["FileName"]);
                 string srcFilesCopy = System.IO.Path.Combine(Extract_Path, zipDirName, "*.*");
